@@ -344,18 +344,19 @@ namespace NoctisInstaller {
         }
 
         /// <summary>
-        /// The single try covers both folders, so a failure deleting the first skips the second.
+        /// Each folder is deleted in its own try, so a failure deleting the first does not skip the
+        /// second.
         /// </summary>
         private void RemoveAppData() {
-            try {
-                string[] folders = new[] { "Mooner", "Noctis" };
-                foreach (var folder in folders) {
+            string[] folders = new[] { "Mooner", "Noctis" };
+            foreach (var folder in folders) {
+                try {
                     string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folder);
                     if (Directory.Exists(appDataPath)) {
                         Directory.Delete(appDataPath, true);
                     }
-                }
-            } catch { }
+                } catch { }
+            }
         }
 
         /// <summary>

@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+namespace NoctisInstaller.Tests;
+
+// Each test copies the built exe into a fresh install folder and starts it under mono, with HOME
+// at a fresh folder and stubs/ first on PATH, then drives the dialog with xdotool on $DISPLAY.
+// The tests share one class, so they run one at a time and never click into each other's window.
+public sealed class UninstallerTests : IDisposable {
+    // Window coordinates of the dialog's controls under Xvfb with no window manager.
+    const string Uninstall = "302 309", Cancel = "427 309", RemoveDataBox = "34 189";
+    static readonly string[] Names = { "Mooner", "Noctis", "Other" };
+
+    readonly string root = Directory.CreateTempSubdirectory("uninstaller-").FullName;
+    readonly List<Process> started = new();
+    string Install => Path.Combine(root, "install");
+    string Home => Path.Combine(root, "home");
+    string Desktop => Path.Combine(Home, "Desktop");
+    string SavedData(string name) => Path.Combine(Home, ".config", name);
+    string Hkcu(string key) => Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion", key);
+
+    public UninstallerTests() {
+        Directory.CreateDirectory(Path.Combine(Install, "plugins"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Uninstaller.exe"), Path.Combine(Install, "Uninstaller.exe"));
+        File.WriteAllText(Path.Combine(Install, "Noctis.exe"), "program");
+        File.WriteAllText(Path.Combine(Install, "plugins", "macros.dll"), "plugin");
+        foreach (var name in Names) {
+            Directory.CreateDirectory(SavedData(name));
+            File.WriteAllText(Path.Combine(SavedData(name), "profiles.json"), "{}");
+        }
+    }
+
+    [Fact]
+    public void CancelClosesTheDialogAndChangesNothing() {
+        var files = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
+        var app = StartUninstaller();
+        Click(MainWindow(), Cancel);
+        Assert.True(app.WaitForExit(10000));
+        Assert.Equal(files, Directory.GetFiles(root, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void UninstallRemovesTheProgramButKeepsSavedData() {
+        Directory.CreateDirectory(Desktop);
+        foreach (var name in Names) {
+            File.WriteAllText(Path.Combine(Desktop, name + ".lnk"), "");
+            Directory.CreateDirectory(Hkcu("uninstall/" + name.ToLowerInvariant()));
+            File.WriteAllText(Path.Combine(Hkcu("uninstall/" + name.ToLowerInvariant()), "values.xml"),
+                $"<values><value name=\"DisplayName\" type=\"string\">{name}</value></values>");
+        }
+        Directory.CreateDirectory(Hkcu("run"));
+        File.WriteAllText(Path.Combine(Hkcu("run"), "values.xml"), "<values>" + string.Concat(Names.Select(name =>
+            $"<value name=\"{name}\" type=\"string\">{name}.exe</value>")) + "</values>");
+        File.Copy("/bin/sleep", Path.Combine(root, "Noctis"));
+        var running = Start(Path.Combine(root, "Noctis"), "300");
+
+        RunUninstall(tickBox: false);
+
+        Assert.True(running.WaitForExit(5000));
+        Assert.Equal(new[] { "Other.lnk" }, Directory.GetFiles(Desktop).Select(Path.GetFileName));
+        Assert.Equal(new[] { "other" }, Directory.GetDirectories(Hkcu("uninstall")).Select(Path.GetFileName));
+        var runValues = File.ReadAllText(Path.Combine(Hkcu("run"), "values.xml"));
+        Assert.Contains("\"Other\"", runValues);
+        Assert.DoesNotContain("\"Noctis\"", runValues);
+        Assert.DoesNotContain("\"Mooner\"", runValues);
+        Assert.All(Names, name => Assert.True(Directory.Exists(SavedData(name))));
+    }
+
+    // With a file in the first saved-data folder that cannot be deleted, that folder stays, and
+    // the second is still removed.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TickedBoxAlsoRemovesSavedData(bool firstFolderLocked) {
+        if (firstFolderLocked) Run("chattr", "+i", Path.Combine(SavedData("Mooner"), "profiles.json"));
+
+        RunUninstall(tickBox: true);
+
+        Assert.Equal(firstFolderLocked, Directory.Exists(SavedData("Mooner")));
+        Assert.False(Directory.Exists(SavedData("Noctis")));
+        Assert.True(Directory.Exists(SavedData("Other")));
+    }
+
+    // Clicks Uninstall, answers the completion message, and waits for the program to end and for
+    // cmd.exe to remove the install folder.
+    void RunUninstall(bool tickBox) {
+        var app = StartUninstaller();
+        var window = MainWindow();
+        if (tickBox) Click(window, RemoveDataBox);
+        Click(window, Uninstall);
+        var message = Run("timeout", "30", "xdotool", "search", "--sync", "--name", "^Uninstallation Complete$").Split('\n')[0];
+        Run("xdotool", "windowfocus", "--sync", message, "key", "Return");
+        Assert.True(app.WaitForExit(10000));
+        for (int i = 0; i < 100 && Directory.Exists(Install); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(Install));
+    }
+
+    Process StartUninstaller() {
+        var psi = new ProcessStartInfo("mono", Path.Combine(Install, "Uninstaller.exe")) { WorkingDirectory = root };
+        psi.Environment["HOME"] = Home;
+        psi.Environment["PATH"] = StubsFolder() + ":" + psi.Environment["PATH"];
+        started.Add(Process.Start(psi)!);
+        return started[^1];
+    }
+
+    static string StubsFolder([CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source))!, "stubs");
+
+    static string MainWindow() {
+        var window = Run("timeout", "30", "xdotool", "search", "--sync", "--name", "^Uninstall Noctis$").Split('\n')[0];
+        Thread.Sleep(1000); // lets the dialog finish drawing before it is clicked
+        return window;
+    }
+
+    static void Click(string window, string point) =>
+        Run("xdotool", ["mousemove", "--window", window, .. point.Split(' '), "click", "1"]);
+
+    Process Start(string program, string arguments) {
+        started.Add(Process.Start(program, arguments));
+        return started[^1];
+    }
+
+    static string Run(string program, params string[] arguments) {
+        var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{program} {string.Join(' ', arguments)} exited with {process.ExitCode}");
+        return output.Trim();
+    }
+
+    public void Dispose() {
+        foreach (var process in started) {
+            if (!process.HasExited) process.Kill(true);
+        }
+        Run("chattr", "-R", "-i", root);
+        Directory.Delete(root, true);
+    }
+}
