@@ -53,7 +53,7 @@ public sealed class UninstallerTests : IDisposable {
         File.WriteAllText(Path.Combine(Hkcu("run"), "values.xml"), "<values>" + string.Concat(Names.Select(name =>
             $"<value name=\"{name}\" type=\"string\">{name}.exe</value>")) + "</values>");
         File.Copy("/bin/sleep", Path.Combine(root, "Noctis"));
-        var running = Start(Path.Combine(root, "Noctis"), "300");
+        var running = Start(new ProcessStartInfo(Path.Combine(root, "Noctis"), "300"));
 
         RunUninstall(tickBox: false);
 
@@ -89,8 +89,7 @@ public sealed class UninstallerTests : IDisposable {
         var window = MainWindow();
         if (tickBox) Click(window, RemoveDataBox);
         Click(window, Uninstall);
-        var message = Run("timeout", "30", "xdotool", "search", "--sync", "--name", "^Uninstallation Complete$").Split('\n')[0];
-        Run("xdotool", "windowfocus", "--sync", message, "key", "Return");
+        Run("xdotool", "windowfocus", "--sync", FindWindow("^Uninstallation Complete$"), "key", "Return");
         Assert.True(app.WaitForExit(10000));
         for (int i = 0; i < 100 && Directory.Exists(Install); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(Install));
@@ -100,15 +99,17 @@ public sealed class UninstallerTests : IDisposable {
         var psi = new ProcessStartInfo("mono", Path.Combine(Install, "Uninstaller.exe")) { WorkingDirectory = root };
         psi.Environment["HOME"] = Home;
         psi.Environment["PATH"] = StubsFolder() + ":" + psi.Environment["PATH"];
-        started.Add(Process.Start(psi)!);
-        return started[^1];
+        return Start(psi);
     }
 
     static string StubsFolder([CallerFilePath] string source = "") =>
         Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source))!, "stubs");
 
+    static string FindWindow(string title) =>
+        Run("timeout", "30", "xdotool", "search", "--sync", "--name", title).Split('\n')[0];
+
     static string MainWindow() {
-        var window = Run("timeout", "30", "xdotool", "search", "--sync", "--name", "^Uninstall Noctis$").Split('\n')[0];
+        var window = FindWindow("^Uninstall Noctis$");
         Thread.Sleep(1000); // lets the dialog finish drawing before it is clicked
         return window;
     }
@@ -116,8 +117,8 @@ public sealed class UninstallerTests : IDisposable {
     static void Click(string window, string point) =>
         Run("xdotool", ["mousemove", "--window", window, .. point.Split(' '), "click", "1"]);
 
-    Process Start(string program, string arguments) {
-        started.Add(Process.Start(program, arguments));
+    Process Start(ProcessStartInfo psi) {
+        started.Add(Process.Start(psi)!);
         return started[^1];
     }
 
