@@ -45,8 +45,8 @@ public sealed class UninstallerTests : IDisposable {
         Directory.CreateDirectory(Desktop);
         foreach (var name in Names) {
             File.WriteAllText(Path.Combine(Desktop, name + ".lnk"), "");
-            Directory.CreateDirectory(Hkcu("uninstall/" + name.ToLowerInvariant()));
-            File.WriteAllText(Path.Combine(Hkcu("uninstall/" + name.ToLowerInvariant()), "values.xml"),
+            var key = Directory.CreateDirectory(Hkcu("uninstall/" + name.ToLowerInvariant())).FullName;
+            File.WriteAllText(Path.Combine(key, "values.xml"),
                 $"<values><value name=\"DisplayName\" type=\"string\">{name}</value></values>");
         }
         Directory.CreateDirectory(Hkcu("run"));
