@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace NoctisInstaller.Tests;
@@ -40,8 +41,11 @@ public sealed class UninstallerTests : IDisposable {
         Assert.Equal(files, Directory.GetFiles(root, "*", SearchOption.AllDirectories));
     }
 
-    [Fact]
-    public void UninstallRemovesTheProgramButKeepsSavedData() {
+    // Pressing the title bar's close button while the uninstall runs must not stop it half done.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void UninstallRemovesTheProgramButKeepsSavedData(bool closeWhileRunning) {
         Directory.CreateDirectory(Desktop);
         foreach (var name in Names) {
             File.WriteAllText(Path.Combine(Desktop, name + ".lnk"), "");
@@ -55,7 +59,7 @@ public sealed class UninstallerTests : IDisposable {
         File.Copy("/bin/sleep", Path.Combine(root, "Noctis"));
         var running = Start(new ProcessStartInfo(Path.Combine(root, "Noctis"), "300"));
 
-        RunUninstall(tickBox: false);
+        RunUninstall(tickBox: false, closeWhileRunning);
 
         Assert.True(running.WaitForExit(5000));
         Assert.Equal(new[] { "Other.lnk" }, Directory.GetFiles(Desktop).Select(Path.GetFileName));
@@ -84,11 +88,12 @@ public sealed class UninstallerTests : IDisposable {
 
     // Clicks Uninstall, answers the completion message, and waits for the program to end and for
     // cmd.exe to remove the install folder.
-    void RunUninstall(bool tickBox) {
+    void RunUninstall(bool tickBox, bool closeWhileRunning = false) {
         var app = StartUninstaller();
         var window = MainWindow();
         if (tickBox) Click(window, RemoveDataBox);
         Click(window, Uninstall);
+        if (closeWhileRunning) PressCloseButton(window);
         Run("xdotool", "windowfocus", "--sync", FindWindow("^Uninstallation Complete$"), "key", "Return");
         Assert.True(app.WaitForExit(10000));
         for (int i = 0; i < 100 && Directory.Exists(Install); i++) Thread.Sleep(100);
@@ -116,6 +121,25 @@ public sealed class UninstallerTests : IDisposable {
 
     static void Click(string window, string point) =>
         Run("xdotool", ["mousemove", "--window", window, .. point.Split(' '), "click", "1"]);
+
+    // Sends the window what a title bar's close button sends: a WM_DELETE_WINDOW client message,
+    // laid out as a 64-bit XClientMessageEvent.
+    static void PressCloseButton(string window) {
+        var display = XOpenDisplay(null);
+        var message = new long[24];
+        message[0] = 33; // ClientMessage
+        message[4] = long.Parse(window);
+        message[5] = XInternAtom(display, "WM_PROTOCOLS", false);
+        message[6] = 32; // format of the data
+        message[7] = XInternAtom(display, "WM_DELETE_WINDOW", false);
+        XSendEvent(display, message[4], false, 0, message);
+        XCloseDisplay(display);
+    }
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] static extern long XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, long window, bool propagate, long mask, long[] message);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
 
     Process Start(ProcessStartInfo psi) {
         started.Add(Process.Start(psi)!);

@@ -172,6 +172,9 @@ namespace NoctisInstaller {
             };
             btnCancel.FlatAppearance.BorderSize = 0;
             btnCancel.Click += (s, e) => this.Close();
+            // The title-bar close button stays live while Cancel is disabled, so closing is refused
+            // while the progress bar shows that the worker is still running.
+            this.FormClosing += (s, e) => e.Cancel = progressBar.Visible;
 
             pnlBottom.Controls.Add(btnUninstall);
             pnlBottom.Controls.Add(btnCancel);
