@@ -250,7 +250,7 @@ namespace NoctisInstaller {
             }
             // The pause runs on the worker thread, not the UI thread, so the window stays
             // responsive; each step adds about 180 ms.
-            System.Threading.Thread.Sleep(180); // Give users a chance to see progress sequence
+            Thread.Sleep(180); // Give users a chance to see progress sequence
         }
 
         /// <summary>
