@@ -110,8 +110,9 @@ public sealed class UninstallerTests : IDisposable {
     static string StubsFolder([CallerFilePath] string source = "") =>
         Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source))!, "stubs");
 
+    // A window has its title before it is mapped, and focusing it then fails, so only mapped ones count.
     static string FindWindow(string title) =>
-        Run("timeout", "30", "xdotool", "search", "--sync", "--name", title).Split('\n')[0];
+        Run("timeout", "30", "xdotool", "search", "--sync", "--onlyvisible", "--name", title).Split('\n')[0];
 
     static string MainWindow() {
         var window = FindWindow("^Uninstall Noctis$");
